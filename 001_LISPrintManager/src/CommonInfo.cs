@@ -12,6 +12,9 @@ namespace LISPrintManager
         public static int LabelOffsetX { get; set; }
         public static int LabelOffsetY { get; set; }
         public static bool IsWriteLog { get; set; }
+        public static string ReportServer { get; set; } = "http://203.0.113.10";
+        public static string ApiServer { get; set; } = "https://lab.hospital.example";
+        public static string DbHost { get; set; } = "203.0.113.11";
 
         public static string GetUpdateFiles()
         {
@@ -21,7 +24,7 @@ namespace LISPrintManager
             {
                 using (WebClient wc = new WebClient())
                 {
-                    byte[] buf = wc.DownloadData(new Uri("http://203.0.113.10/lis/report/images/update/_list"));
+                    byte[] buf = wc.DownloadData(new Uri(ReportServer + "/lis/report/images/update/_list"));
 
 
                     retVal = System.Text.Encoding.UTF8.GetString(buf);

@@ -29,6 +29,9 @@ namespace LISPrintManager
                     CommonInfo.LabelOffsetX = nOffsetX;
                 if (int.TryParse(strOffsetY, out nOffsetY))
                     CommonInfo.LabelOffsetY = nOffsetY;
+                CommonInfo.ReportServer = ift.IniReadValue("app", "reportServer", CommonInfo.ReportServer);
+                CommonInfo.ApiServer = ift.IniReadValue("app", "apiServer", CommonInfo.ApiServer);
+                CommonInfo.DbHost = ift.IniReadValue("app", "dbHost", CommonInfo.DbHost);
 
                 Logger.WriteLog("INFO", String.Format("메인 프로그램 로깅 여부: {0}", CommonInfo.IsWriteLog));
 

@@ -1,4 +1,3 @@
-using LISPrintManager.Classes;
 using Microsoft.Win32;
 using Oracle.ManagedDataAccess.Client;
 using System;

@@ -4,7 +4,6 @@ using System.Net;
 using System.Web;
 using System.Windows.Forms;
 using com.citizen.sdk.LabelPrint;
-using CSJLabelLib;
 using Newtonsoft.Json;
 
 
@@ -12,11 +11,10 @@ using Newtonsoft.Json;
 using LISPrintManager.Properties;
 
 
-using NAGA_PRINT;
 using System.Text;
 using System.Diagnostics;
 using System.Runtime.ConstrainedExecution;
-using static LISPrintManager.cls_oracle;
+using static LISPrintManager.clsDatabase;
 using System.Security.Cryptography;
 
 namespace LISPrintManager
@@ -25,7 +23,7 @@ namespace LISPrintManager
     {
         public void fReportInitFile()
         {
-            string apiUrl = "https://lab.hospital.example/api/printagent/update";
+            string apiUrl = CommonInfo.ApiServer + "/api/printagent/update";
             string json = "";
 
             using (WebClient webClient = new WebClient())
@@ -47,7 +45,7 @@ namespace LISPrintManager
             var files_path = Application.StartupPath + "\\files\\images\\";
             string name = "";
             string imageUrl = "";
-            string CRLocalFile = @"http://203.0.113.10/lis/report/images/etc/";
+            string CRLocalFile = CommonInfo.ReportServer + "/lis/report/images/etc/";
 
             if (!Directory.Exists(files_path))
             {

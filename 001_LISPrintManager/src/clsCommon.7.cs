@@ -4,16 +4,12 @@ using System.Data;
 using System.Text;
 using System.Windows.Forms;
 using System.Net.NetworkInformation;
-using DrawFormTool;
 using System.Drawing.Drawing2D;
 using System.Drawing.Printing;
-using CSJLabelLib;
 using System.Data.SqlClient;
 using System.Drawing.Imaging;
 using CrystalDecisions.CrystalReports.Engine;
 
-using LISPrintMngDll;
-using LISPrintManager.LIS;
 using System.Diagnostics.Eventing.Reader;
 
 using Newtonsoft.Json;
@@ -24,14 +20,10 @@ using System.Runtime.Remoting.Messaging;
 using Oracle.ManagedDataAccess.Client;
 using System.Text.RegularExpressions;
 using CrystalDecisions.Shared;
-using CrystalDecisions.Shared.Json;
 using CrystalDecisions.Windows.Forms;
-using Requests;
 using iTextSharp.text;
 using static iTextSharp.text.pdf.AcroFields;
 using iTextSharp.text.pdf;
-using LISPrintManager.CSJ.ViewModel;
-using LISPrintManager.stacker;
 
 namespace LISPrintManager
 {
@@ -65,7 +57,7 @@ internal partial class clsCommon
         try
         {
             port.Open();
-            foreach (var item in oPData.printData)
+            foreach (dynamic item in oPDataArray)
             {
                 barcode = item.barcode; 
                 reqDate = item.reqDate; 

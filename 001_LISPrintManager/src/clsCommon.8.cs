@@ -1,7 +1,3 @@
-using CSJLabelLib;
-using LISPrintManager.BarcodeMaster;
-using LISPrintManager.Common;
-using LISPrintManager.Popup;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

@@ -1,5 +1,3 @@
-using CSJLabelLib;
-using CSJLabelLib.Component.Code128;
 using System;
 using System.IO.Ports;
 

@@ -99,7 +99,7 @@ namespace LISPrintManager
                                     string imgName = dr[dt.Columns[i].ColumnName].ToString();
                                     string imgPath = dr["file_path"].ToString().Replace("\\", "/").Trim() + "/" + imgName;
 
-                                    string url = "http://203.0.113.10/lis/report/images/DEPT_" + imgPath;
+                                    string url = CommonInfo.ReportServer + "/lis/report/images/DEPT_" + imgPath;
                                     string local = imgStartup + imgName;
 
                                     // 같은 파일명이 존재하는 경우 체크섬을 통한 최신 파일 확인
@@ -129,7 +129,7 @@ namespace LISPrintManager
                             if (dt.Columns[i].ColumnName.ToLower().IndexOf("doctor_sign") > -1 || dt.Columns[i].ColumnName.ToLower().IndexOf("labemp_sign") > -1 || dt.Columns[i].ColumnName.ToLower().IndexOf("out_doctor_id") > -1)
                             {
                                 string imgName = dr[dt.Columns[i].ColumnName].ToString() + ".jpg";
-                                string url = "http://203.0.113.10/lis/report/images/sign/" + imgName;
+                                string url = CommonInfo.ReportServer + "/lis/report/images/sign/" + imgName;
                                 string local = imgStartup + imgName;
 
                                 try

@@ -11,7 +11,7 @@ namespace LISPrintManager
         //ORACLE DB
         static private string strCon =
             "Data Source=(DESCRIPTION=" +
-                "(ADDRESS=(PROTOCOL=TCP)(HOST=203.0.113.11)(PORT=1521))" +
+                "(ADDRESS=(PROTOCOL=TCP)(HOST=" + CommonInfo.DbHost + ")(PORT=1521))" +
                 "(CONNECT_DATA=(SID=ORCL))" +
                     ");" +
                     "User Id=SLS;Password=YOUR_DB_PASSWORD;" +

@@ -22,7 +22,7 @@ namespace LISPrintManager
         private NotifyIcon notifyIcon;
         private ContextMenuStrip contextMenuStrip;
 
-        private string reportUrl = "http://203.0.113.10/lis/report/images/rpt/";
+        private string reportUrl = CommonInfo.ReportServer + "/lis/report/images/rpt/";
         private string port = "19768";
         private string devCheck = "";
 
