@@ -11,7 +11,7 @@ namespace Aspose.Pdf
     {
         public Document(string fileName)
         {
-            FileName = Path.GetFullPath(fileName);
+            FileName = fileName;
             Match pages = Regex.Match(Tool.Run("pdfinfo", "\"" + FileName + "\""), @"^Pages:\s+(\d+)", RegexOptions.Multiline);
             if (!pages.Success)
                 throw new InvalidDataException("Not a PDF document: " + fileName);
@@ -106,15 +106,14 @@ namespace Aspose.Pdf.Devices
             this.quality = quality;
         }
 
-        /// <summary>Writes the page as a JPEG to outputFileName.</summary>
+        /// <summary>Writes the page as a JPEG to outputFileName, the path as given.</summary>
         public void Process(Page page, string outputFileName)
         {
-            string prefix = Path.Combine(Path.GetTempPath(), "aspose-" + Guid.NewGuid().ToString("N"));
+            string prefix = Path.ChangeExtension(outputFileName, null);
             Tool.Run("pdftoppm", string.Format("-jpeg -jpegopt quality={0} -rx {1} -ry {2} -f {3} -l {3} -singlefile \"{4}\" \"{5}\"",
                 quality, resolution.X, resolution.Y, page.Number, page.Document.FileName, prefix));
-            // Copied here rather than written by pdftoppm, so that the program's own path rules apply.
-            File.Copy(prefix + ".jpg", outputFileName, true);
-            File.Delete(prefix + ".jpg");
+            if (prefix + ".jpg" != outputFileName)
+                File.Move(prefix + ".jpg", outputFileName);
         }
     }
 }
