@@ -46,6 +46,8 @@ public sealed class LisApp : IDisposable
         uiThread.Start();
         Until(() => Get("printlist").Contains("listening"), "the service to answer");
         Main = Application.OpenForms.OfType<frmMain>().Single();
+        // The window hides itself 2 s after loading.
+        Until(() => !OnUi(() => Main.Visible), "the window to hide itself");
     }
 
     public static void WriteIni(string folder, string isWriteLog, string offsetX, string offsetY)

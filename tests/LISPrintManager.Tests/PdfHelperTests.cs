@@ -1,0 +1,76 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using iTextSharp.text;
+using iTextSharp.text.pdf;
+using LISPrintManager;
+using Xunit;
+
+public class PdfHelperTests
+{
+    private static string MakePdf(params string[] pages)
+    {
+        string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".pdf");
+        using (FileStream stream = new FileStream(path, FileMode.Create))
+        {
+            Document document = new Document(PageSize.A4);
+            PdfWriter.GetInstance(document, stream);
+            document.Open();
+            for (int i = 0; i < pages.Length; i++)
+            {
+                if (i > 0) document.NewPage();
+                document.Add(new Paragraph(pages[i]));
+            }
+            document.Close();
+        }
+        return path;
+    }
+
+    private static string PdfText(string path)
+    {
+        using (Process process = Process.Start(new ProcessStartInfo("pdftotext", "\"" + path + "\" -") { UseShellExecute = false, RedirectStandardOutput = true }))
+        {
+            string text = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return text;
+        }
+    }
+
+    [Fact]
+    public void AddWatermark_StampsTheWatermarkPageUnderEveryPage()
+    {
+        string original = MakePdf("first page", "second page");
+        string watermark = MakePdf("WATERMARK");
+        string output = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".pdf");
+
+        using (frmReport report = new frmReport())
+            report.AddWatermark(original, watermark, output);
+
+        string[] pages = PdfText(output).Split('\f');
+        Assert.Equal(2, new PdfReader(output).NumberOfPages);
+        Assert.Contains("WATERMARK", pages[0]);
+        Assert.Contains("first page", pages[0]);
+        Assert.Contains("WATERMARK", pages[1]);
+        Assert.Contains("second page", pages[1]);
+    }
+
+    [Fact]
+    public void ConvertPdfToJpg_WritesEachPage_AndMergesTwoPagesIntoOneJpeg()
+    {
+        string pdf = MakePdf("first page", "second page");
+        foreach (string old in Directory.GetFiles("."))
+            if (old.Contains("File_Down\\page")) File.Delete(old);
+
+        using (frmReport report = new frmReport())
+            report.ConvertPdfToJpg(pdf, "");
+
+        // Native image code reads and writes the code's c:\File_Down paths as they are.
+        using (Bitmap merged = new Bitmap(@"C:\File_Down\page.jpg"))
+        {
+            Assert.Equal(500, merged.Width);
+            Assert.Equal(1400, merged.Height);
+        }
+        Assert.True(new Bitmap(@"c:\File_Down\page_2.jpg").Width > 2000);
+    }
+}
