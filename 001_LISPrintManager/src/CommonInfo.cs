@@ -138,7 +138,7 @@ namespace LISPrintManager
         {
             string byteOrderMarkUtf8 = Encoding.UTF8.GetString(Encoding.UTF8.GetPreamble());
 
-            if (txt.StartsWith(byteOrderMarkUtf8))
+            if (txt.StartsWith(byteOrderMarkUtf8, StringComparison.Ordinal))
             {
                 txt = txt.Remove(0, byteOrderMarkUtf8.Length);
             }

@@ -89,7 +89,7 @@ namespace LISPrintManager
                 Logger.WriteLog("INFO", String.Format("업데이트 프로그램 실행: {0}", strUpdateFiles));
 
 
-                System.Diagnostics.Process.Start(String.Format("{0}\\LISPrintManagerUpdate.exe", System.Windows.Forms.Application.StartupPath), strUpdateFiles);
+                System.Diagnostics.Process.Start(System.IO.Path.Combine(System.Windows.Forms.Application.StartupPath, "LISPrintManagerUpdate.exe"), strUpdateFiles);
 
                 Logger.WriteLog("INFO", String.Format("메인 프로그램 종료: {0}", strUpdateFiles));
 

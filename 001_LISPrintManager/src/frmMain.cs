@@ -121,7 +121,7 @@ namespace LISPrintManager
             if (MessageBox.Show("업데이트를 실행하시겠습니까?", Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
             {
                 Logger.WriteLog("INFO", $"업데이트 프로그램 실행(강제): {updateFile}", "", false);
-                System.Diagnostics.Process.Start(Application.StartupPath + "\\LISPrintManagerUpdate.exe", updateFile);
+                System.Diagnostics.Process.Start(Path.Combine(Application.StartupPath, "LISPrintManagerUpdate.exe"), updateFile);
                 Logger.WriteLog("INFO", $"메인 프로그램 종료: {updateFile}", "", false);
                 Application.DoEvents();
                 Application.Exit();

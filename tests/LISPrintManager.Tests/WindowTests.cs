@@ -55,4 +55,29 @@ public class WindowTests
             .Invoke(app.Main, new object[] { null, EventArgs.Empty }));
         Assert.False(app.OnUi(() => app.Main.Visible));
     }
+
+    [Fact]
+    public void TrayUpdateAndExit_SayUpToDate_OrAskFirst()
+    {
+        ToolStripItem update = Control<ContextMenuStrip>("contextMenuStrip").Items[1];
+        string list = System.IO.Path.Combine(LisApp.WebRoot, "update", "_list");
+
+        app.Main.BeginInvoke((MethodInvoker)update.PerformClick);
+        Assert.Equal("이미 최신 파일로 업데이트 되어 있습니다.", LisApp.CloseMessageBox());
+
+        System.IO.File.WriteAllText(list, "absent.dll::2000-01-01;");
+        try
+        {
+            app.Main.BeginInvoke((MethodInvoker)update.PerformClick);
+            Assert.Equal("업데이트를 실행하시겠습니까?", LisApp.CloseMessageBox());
+        }
+        finally
+        {
+            System.IO.File.WriteAllText(list, "");
+        }
+        app.Main.BeginInvoke((MethodInvoker)Control<ContextMenuStrip>("contextMenuStrip").Items[3].PerformClick);
+        Assert.Equal("종료하시겠습니까?", LisApp.CloseMessageBox());
+        // Not answered with Yes: the program goes on.
+        Assert.Contains("listening", LisApp.Get("printlist"));
+    }
 }
