@@ -287,7 +287,8 @@ namespace LISPrintManager
                         }
 
                         string destinationPdf = Path.GetFullPath(downloadPath + fileName + ".pdf");
-                        if (!destinationPdf.StartsWith(Path.GetFullPath(downloadPath), StringComparison.OrdinalIgnoreCase))
+                        // Mono's GetFullPath ends a folder given with a trailing backslash in "\\/"; the '/' is trimmed.
+                        if (!destinationPdf.StartsWith(Path.GetFullPath(downloadPath).TrimEnd('/'), StringComparison.OrdinalIgnoreCase))
                         {
                             throw new ArgumentException(string.Format("잘못된 파일명: {0}", fileName));
                         }

@@ -206,4 +206,24 @@ public class ReportTests : IClassFixture<LisDatabase>
         Assert.False((bool)inFolder.Invoke(null, new object[] { "/srv/images/", "/srv/images2/a.jpg" }));
         Assert.False((bool)inFolder.Invoke(null, new object[] { "/srv/images/", "/srv/images/" }));
     }
+
+    [Fact]
+    public void PdfPrinter_ExportsTheReportToFileDown_AndRefusesNamesLeavingIt()
+    {
+        ServerReport("L060606", "Field fName\n");
+        string name = Guid.NewGuid().ToString("N");
+        int jobs = PrintedJobs();
+
+        LisApp.Post("print", new JArray(Option("L060606", new JProperty("printerName", "Microsoft Print to PDF"), new JProperty("fileName", name))).ToString());
+
+        string pdf = "c:/File_Down/" + name + ".pdf";
+        LisApp.Until(() => File.Exists(pdf) && new FileInfo(pdf).Length > 0, "the PDF");
+        LisApp.Until(() => { try { return new iTextSharp.text.pdf.PdfReader(pdf).NumberOfPages == 1; } catch (IOException) { return false; } }, "a whole PDF");
+
+        LisApp.Post("print", new JArray(Option("L060606", new JProperty("printerName", "PDF"), new JProperty("fileName", "../" + name))).ToString());
+        Assert.Contains("리포트 처리 오류 (결과지 출력)", LisApp.CloseMessageBox());
+        Assert.Contains("잘못된 파일명: ../" + name, LisApp.LogText());
+        Assert.False(File.Exists("c:/" + name + ".pdf"));
+        Assert.Equal(jobs, PrintedJobs());
+    }
 }
