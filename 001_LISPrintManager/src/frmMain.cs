@@ -99,6 +99,8 @@ namespace LISPrintManager
             //NotifyIcon에 developer가 지정해준 툴팁이 띄워지지 않는오류가 생겨서 Visible을 true로 지정해주어 해결.
             notifyIcon.Visible = true;
 
+            // The listener reports its state through Invoke, which needs the window handle.
+            CreateHandle();
             listenerInit();
         }
         #endregion

@@ -5,6 +5,9 @@
  *  - the modem-line ioctls (TIOCMGET, TIOCMSET, TIOCMBIS, TIOCMBIC) that Mono's SerialPort makes
  *    and a pseudo-terminal standing in for COM1 refuses: they are answered for a tty that lacks
  *    them, as the stand-in for the modem lines.
+ *  - the executable of another process (not this one's), read by Mono from /proc/<pid>/exe to name the process
+ *    (Process.GetProcessesByName): for a Mono program it is the program's assembly, as Windows
+ *    names the process, instead of the mono runtime.
  *  - msi.dll's MsiEnumRelatedProducts (LISPMS_Setup), found by Mono as libmsi.so beside the exe:
  *    the installed products are the lines "<UpgradeCode> <ProductCode> <folder>" of the file
  *    that MSI_REGISTRY names (default /var/lib/msi-standin/products), written by the msiexec
@@ -14,6 +17,7 @@
 #include <ctype.h>
 #include <dlfcn.h>
 #include <errno.h>
+#include <fcntl.h>
 #include <stdarg.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -142,6 +146,38 @@ int ioctl(int fd, unsigned long request, ...)
     }
     errno = ENOTTY;
     return result;
+}
+
+/* ---- Process names ---- */
+
+ssize_t readlink(const char *path, char *buf, size_t size)
+{
+    static ssize_t (*real_readlink)(const char *, char *, size_t);
+    char name[64], cmdline[4096], end;
+    const char *arg, *base;
+    ssize_t n, len;
+    int pid, fd;
+    if (!real_readlink) real_readlink = (ssize_t (*)(const char *, char *, size_t))dlsym(RTLD_NEXT, "readlink");
+    n = real_readlink(path, buf, size);
+    if (n <= 0 || sscanf(path, "/proc/%d/ex%c", &pid, &end) != 2 || end != 'e' || path[strlen(path) - 1] != 'e' || pid == getpid()) return n;
+    base = memrchr(buf, '/', n);
+    base = base ? base + 1 : buf;
+    if (n - (base - buf) < 4 || strncmp(base, "mono", 4) != 0) return n;
+    snprintf(name, sizeof name, "/proc/%d/cmdline", pid);
+    if ((fd = open(name, O_RDONLY)) < 0) return n;
+    len = read(fd, cmdline, sizeof cmdline - 1);
+    close(fd);
+    if (len <= 0) return n;
+    cmdline[len] = '\0';
+    /* The first argument after the runtime that is not an option is the assembly. */
+    for (arg = cmdline + strlen(cmdline) + 1; arg < cmdline + len; arg += strlen(arg) + 1) {
+        if (*arg == '-') continue;
+        len = (ssize_t)strlen(arg);
+        if ((size_t)len > size) len = (ssize_t)size;
+        memcpy(buf, arg, len);
+        return len;
+    }
+    return n;
 }
 
 /* ---- msi.dll ---- */

@@ -138,5 +138,7 @@ public sealed class LisApp : IDisposable
     public void Dispose()
     {
         try { webServer.Kill(); } catch (InvalidOperationException) { }
+        Main.Invoke((MethodInvoker)Application.Exit);
+        uiThread.Join(10000);
     }
 }
