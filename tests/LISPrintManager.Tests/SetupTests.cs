@@ -101,8 +101,8 @@ public class SetupTests : IDisposable
 
         install();
         LisApp.Until(() => Process.GetProcessesByName("LISPrintManager").Length == 1, "the program to start");
+        // Commit starts the program before installutil ends, so a second one would be there now.
         install();
-        Thread.Sleep(3000);
 
         Assert.Single(Process.GetProcessesByName("LISPrintManager"));
     }
