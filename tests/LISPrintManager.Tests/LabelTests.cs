@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -31,20 +30,14 @@ public class LabelTests : IDisposable
     {
         foreach (string queue in new[] { "BIXOLON_SLP", "BIXOLON_SLP2" })
         {
-            Run("lpadmin", "-x " + queue);
+            LisApp.Run("lpadmin", "-x " + queue);
             Registry.LocalMachine.DeleteSubKeyTree(PrintersKey + "\\" + queue, false);
         }
     }
 
-    private static void Run(string file, string arguments)
-    {
-        using (Process process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardError = true }))
-            process.WaitForExit();
-    }
-
     private static void AddBixolonQueue(string queue, string port)
     {
-        Run("lpadmin", "-p " + queue + " -E -v file:///dev/null -m raw");
+        LisApp.Run("lpadmin", "-p " + queue + " -E -v file:///dev/null -m raw");
         using (RegistryKey key = Registry.LocalMachine.CreateSubKey(PrintersKey + "\\" + queue))
         {
             key.SetValue("Port", port);
@@ -181,7 +174,7 @@ public class LabelTests : IDisposable
         Assert.StartsWith("BIXOLON USB 프린터가 여러 개입니다.", message);
         Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
 
-        Run("lpadmin", "-x BIXOLON_SLP2");
+        LisApp.Run("lpadmin", "-x BIXOLON_SLP2");
         Environment.SetEnvironmentVariable("BIXOLON_PORT", "USB009");
         message = LisApp.PostClosingMessageBox("barcode", Bixolon51("02").ToString(), out response);
         Assert.Contains("SDK 코드 71 (Port open error)", message);

@@ -57,6 +57,20 @@ public sealed class LisApp : IDisposable
             "[app]\nisWriteLog={0}\nlabelOffsetX={1}\nlabelOffsetY={2}\nreportServer={3}\napiServer={3}\ndbHost=127.0.0.1\n", isWriteLog, offsetX, offsetY, server));
     }
 
+    /// <summary>Runs a command to its end and returns what it wrote.</summary>
+    public static string Run(string file, string arguments)
+    {
+        ProcessStartInfo start = new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        using (Process process = Process.Start(start))
+        {
+            process.ErrorDataReceived += delegate { };
+            process.BeginErrorReadLine();
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return output;
+        }
+    }
+
     public static Process StartMono(string exe, string arguments, string workingDirectory)
     {
         ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + exe + "\" " + arguments)
@@ -129,9 +143,10 @@ public sealed class LisApp : IDisposable
         return target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
     }
 
-    public static string LogText()
+    /// <summary>This month's log of the program in folder (by default the one started here).</summary>
+    public static string LogText(string folder = null)
     {
-        string log = Path.Combine(Dir, "log", DateTime.Now.ToString("yyyyMM") + ".log");
+        string log = Path.Combine(folder ?? Dir, "log", DateTime.Now.ToString("yyyyMM") + ".log");
         return File.Exists(log) ? File.ReadAllText(log) : "";
     }
 

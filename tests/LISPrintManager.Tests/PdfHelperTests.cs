@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using iTextSharp.text;
@@ -27,16 +26,6 @@ public class PdfHelperTests
         return path;
     }
 
-    private static string PdfText(string path)
-    {
-        using (Process process = Process.Start(new ProcessStartInfo("pdftotext", "\"" + path + "\" -") { UseShellExecute = false, RedirectStandardOutput = true }))
-        {
-            string text = process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            return text;
-        }
-    }
-
     [Fact]
     public void AddWatermark_StampsTheWatermarkPageUnderEveryPage()
     {
@@ -47,7 +36,7 @@ public class PdfHelperTests
         using (frmReport report = new frmReport())
             report.AddWatermark(original, watermark, output);
 
-        string[] pages = PdfText(output).Split('\f');
+        string[] pages = LisApp.Run("pdftotext", "\"" + output + "\" -").Split('\f');
         Assert.Equal(2, new PdfReader(output).NumberOfPages);
         Assert.Contains("WATERMARK", pages[0]);
         Assert.Contains("first page", pages[0]);

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -68,8 +67,7 @@ public class ReportTests : IClassFixture<LisDatabase>
 
     private static int PrintedJobs()
     {
-        using (Process lpstat = Process.Start(new ProcessStartInfo("lpstat", "-W completed -o LIS_Printer") { UseShellExecute = false, RedirectStandardOutput = true }))
-            return lpstat.StandardOutput.ReadToEnd().Split('\n').Count(line => line.StartsWith("LIS_Printer-"));
+        return LisApp.Run("lpstat", "-W completed -o LIS_Printer").Split('\n').Count(line => line.StartsWith("LIS_Printer-"));
     }
 
     [Fact]

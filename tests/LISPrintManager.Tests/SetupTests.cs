@@ -81,7 +81,7 @@ public class SetupTests : IDisposable
         string failing = Path.Combine(root, "failing");
         Directory.CreateDirectory(failing);
         File.WriteAllText(Path.Combine(failing, "msiexec.exe"), "#!/bin/sh\nexit 1603\n");
-        Process.Start("chmod", "+x " + Path.Combine(failing, "msiexec.exe")).WaitForExit();
+        LisApp.Run("chmod", "+x " + Path.Combine(failing, "msiexec.exe"));
         Environment.SetEnvironmentVariable("PATH", failing + ":" + path);
 
         string[] state = RunSetup(failing: true);

@@ -22,12 +22,6 @@ public class StartTests
         File.WriteAllText(Path.Combine(LisApp.WebRoot, "update", "_list"), list);
     }
 
-    private static string Log(string folder)
-    {
-        string log = Path.Combine(folder, "log", DateTime.Now.ToString("yyyyMM") + ".log");
-        return File.Exists(log) ? File.ReadAllText(log) : "";
-    }
-
     [Fact]
     public void Start_WithFilesNewerOrMissingOnTheServer_StartsTheUpdaterWithTheList_AndExits()
     {
@@ -42,7 +36,7 @@ public class StartTests
             string updaterLog = Path.Combine(folder, "LISPrintManagerUpdate.log");
             LisApp.Until(() => File.Exists(updaterLog), "the updater");
             Assert.Equal("LISPrintManager.exe|extra/missing.dll|", File.ReadAllText(updaterLog).Trim());
-            Assert.DoesNotContain("메인 프로그램 실행", Log(folder));
+            Assert.DoesNotContain("메인 프로그램 실행", LisApp.LogText(folder));
         }
         finally
         {
@@ -62,7 +56,7 @@ public class StartTests
         {
             try
             {
-                LisApp.Until(() => Log(folder).Contains("[INFO] 메인 프로그램 실행"), "the main window");
+                LisApp.Until(() => LisApp.LogText(folder).Contains("[INFO] 메인 프로그램 실행"), "the main window");
                 Assert.False(program.HasExited);
             }
             finally
@@ -73,7 +67,7 @@ public class StartTests
         }
         Assert.Equal("new", File.ReadAllText(Path.Combine(folder, "form.dat")));
         Assert.False(File.Exists(Path.Combine(folder, "new_form.dat")));
-        Assert.Contains("[INFO] 관리대상 파일 업데이트: new_form.dat->form.dat", Log(folder));
+        Assert.Contains("[INFO] 관리대상 파일 업데이트: new_form.dat->form.dat", LisApp.LogText(folder));
         Assert.False(File.Exists(Path.Combine(folder, "LISPrintManagerUpdate.log")));
     }
 
@@ -86,14 +80,14 @@ public class StartTests
         {
             try
             {
-                LisApp.Until(() => Log(folder).Contains("[ERROR] 서버에서 업데이트 관리 파일 정보 조회 중 오류 발생"), "the failed update check");
+                LisApp.Until(() => LisApp.LogText(folder).Contains("[ERROR] 서버에서 업데이트 관리 파일 정보 조회 중 오류 발생"), "the failed update check");
             }
             finally
             {
                 program.Kill();
             }
         }
-        Assert.DoesNotContain("[INFO]", Log(folder));
+        Assert.DoesNotContain("[INFO]", LisApp.LogText(folder));
     }
 
     [Fact]
