@@ -63,10 +63,11 @@ public class SerialLabelTests : IClassFixture<Com1>
     [Fact]
     public void Zebra61_WritesZplLabelsToCom1()
     {
+        int start = com1.Text().Length;
         Assert.Equal(HttpStatusCode.OK, LisApp.Post("barcode", Zebra("01", "2", "0", "3").ToString()).StatusCode);
 
         string[] labels = null;
-        LisApp.Until(() => (labels = com1.Text().Split(new[] { "^XA" }, StringSplitOptions.RemoveEmptyEntries)).Length >= 4, "four ZPL labels");
+        LisApp.Until(() => (labels = com1.Text().Substring(start).Split(new[] { "^XA" }, StringSplitOptions.RemoveEmptyEntries)).Length >= 4, "four ZPL labels");
         // printCount1 labels, each on ceil(printCopy / 2) rows.
         Assert.Equal(4, labels.Length);
         Assert.Contains("^FO030,13^A1N,21,21^FD24년03월15일   혈액^FS", labels[0]);
@@ -92,11 +93,12 @@ public class SerialLabelTests : IClassFixture<Com1>
     [Fact]
     public void BF62_WritesThreeLabelStripsToCom1()
     {
+        int start = com1.Text().Length;
         JObject row = new JObject { ["workDate1"] = "2024-03-15", ["reqNo1"] = "202403150001", ["patName1"] = "홍길동", ["workDate2"] = "240316", ["reqNo2"] = "R-2" };
         Assert.Equal(HttpStatusCode.OK, LisApp.Post("barcode", new JObject { ["btype"] = "62", ["printData"] = new JArray(row) }.ToString()).StatusCode);
 
         string text = null;
-        LisApp.Until(() => (text = com1.Text()).Contains("E\r"), "the BF label");
+        LisApp.Until(() => (text = com1.Text().Substring(start)).Contains("E\r"), "the BF label");
         Assert.StartsWith("\u0002m\r\u0002M1500\r\u0002L\rLD11mH20P4S8\r", text.Substring(text.IndexOf('\u0002')));
         Assert.Contains("1\u001b11000001" + "00020KR2424/03/15\r", text);
         Assert.Contains("1\u001b11000001" + "00300KR2424/03/16\r", text);
