@@ -36,11 +36,11 @@ namespace LISPrintManager
                     // printCopy is read from the first entry only and applies to every entry.
                     int printCount = int.Parse((string)dData.printData[0].printCopy);
 
+                    Newtonsoft.Json.Linq.JObject obj = Newtonsoft.Json.Linq.JObject.Parse(pData);
+                    Newtonsoft.Json.Linq.JArray jarr = (Newtonsoft.Json.Linq.JArray)obj["printData"];
+                    jarr.RemoveAll();
                     foreach (dynamic printdata in dData.printData)
                     {
-                        Newtonsoft.Json.Linq.JObject obj = Newtonsoft.Json.Linq.JObject.Parse(pData);
-                        Newtonsoft.Json.Linq.JArray jarr = (Newtonsoft.Json.Linq.JArray)obj["printData"];
-
                         string LabelMsg = printdata.brcName;
                         string BarCode = printdata.barcode;
                         string ReqDate = printdata.reqDate;
@@ -53,8 +53,6 @@ namespace LISPrintManager
                         // Characters 8 to 12 must be digits, or int.Parse throws.
                         int patRegNo = int.Parse(BarCode.Substring(7, 5));            // barcode에서 다음 5자리 (8~12)
 
-
-                        jarr.RemoveAll();
                         for (int i = 0; i < printCount1; i++)
                         {
                             // PadLeft restores the leading zeros that int.Parse drops, so 42

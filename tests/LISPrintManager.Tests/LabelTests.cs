@@ -137,13 +137,17 @@ public class LabelTests : IDisposable
     {
         AddBixolonQueue("BIXOLON_SLP", "USB001");
 
-        HttpResponseMessage response = LisApp.Post("barcode", Bixolon51("01").ToString());
+        JObject job = Bixolon51("01");
+        JObject second = (JObject)job["printData"][0].DeepClone();
+        second["barcode"] = "EFGH45600999";
+        ((JArray)job["printData"]).Add(second);
+        HttpResponseMessage response = LisApp.Post("barcode", job.ToString());
 
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.Equal("BIXOLON 바코드 출력 명령 완료", response.Content.ReadAsStringAsync().Result);
-        // 01: printCount1 serial barcodes, each printCopy times.
+        // 01: printCount1 serial barcodes of every entry, each printCopy times.
         string[] labels = Labels();
-        Assert.Equal(new[] { "ABCD12300042", "ABCD12300042", "ABCD12300043", "ABCD12300043" },
+        Assert.Equal(new[] { "ABCD12300042", "ABCD12300042", "ABCD12300043", "ABCD12300043", "EFGH45600999", "EFGH45600999", "EFGH45601000", "EFGH45601000" },
             labels.Select(l => l.Split('\n').First(line => line.StartsWith("barcode x=43")).Split(' ').Last().Trim()));
         Assert.Contains("port=USB001", labels[0]);
         Assert.Contains("paper width=816 height=360 direction=0", labels[0]);
