@@ -115,8 +115,11 @@ namespace CrystalDecisions.CrystalReports.Engine
                 iTextSharp.text.Document document = new iTextSharp.text.Document();
                 iTextSharp.text.pdf.PdfWriter.GetInstance(document, stream);
                 document.Open();
+                // Debian's fonts-nanum: iTextSharp's default font has no Hangul glyphs.
+                iTextSharp.text.Font font = new iTextSharp.text.Font(iTextSharp.text.pdf.BaseFont.CreateFont(
+                    "/usr/share/fonts/truetype/nanum/NanumGothic.ttf", iTextSharp.text.pdf.BaseFont.IDENTITY_H, iTextSharp.text.pdf.BaseFont.EMBEDDED), 10);
                 foreach (string line in RenderPage())
-                    document.Add(new iTextSharp.text.Paragraph(line));
+                    document.Add(new iTextSharp.text.Paragraph(line, font));
                 document.Close();
             }
         }

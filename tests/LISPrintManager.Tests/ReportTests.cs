@@ -217,6 +217,7 @@ public class ReportTests : IClassFixture<LisDatabase>
         string pdf = "c:/File_Down/" + name + ".pdf";
         LisApp.Until(() => File.Exists(pdf) && new FileInfo(pdf).Length > 0, "the PDF");
         LisApp.Until(() => { try { return new iTextSharp.text.pdf.PdfReader(pdf).NumberOfPages == 1; } catch (IOException) { return false; } }, "a whole PDF");
+        Assert.Contains("홍길동 | WBC 7.2", LisApp.Run("pdftotext", "\"" + pdf + "\" -"));
 
         LisApp.Post("print", new JArray(Option("L060606", new JProperty("printerName", "PDF"), new JProperty("fileName", "../" + name))).ToString());
         Assert.Contains("리포트 처리 오류 (결과지 출력)", LisApp.CloseMessageBox());
