@@ -15,6 +15,8 @@ namespace LISPrintManager
         public static string ReportServer { get; set; } = "http://203.0.113.10";
         public static string ApiServer { get; set; } = "https://lab.hospital.example";
         public static string DbHost { get; set; } = "203.0.113.11";
+        public static string DbUser { get; set; }
+        public static string DbPassword { get; set; }
 
         public static string GetUpdateFiles()
         {

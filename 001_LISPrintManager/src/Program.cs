@@ -32,6 +32,8 @@ namespace LISPrintManager
                 CommonInfo.ReportServer = ift.IniReadValue("app", "reportServer", CommonInfo.ReportServer);
                 CommonInfo.ApiServer = ift.IniReadValue("app", "apiServer", CommonInfo.ApiServer);
                 CommonInfo.DbHost = ift.IniReadValue("app", "dbHost", CommonInfo.DbHost);
+                CommonInfo.DbUser = ift.IniReadValue("app", "dbUser");
+                CommonInfo.DbPassword = ift.IniReadValue("app", "dbPassword");
 
                 Logger.WriteLog("INFO", String.Format("메인 프로그램 로깅 여부: {0}", CommonInfo.IsWriteLog));
 

@@ -14,7 +14,7 @@ namespace LISPrintManager
                 "(ADDRESS=(PROTOCOL=TCP)(HOST=" + CommonInfo.DbHost + ")(PORT=1521))" +
                 "(CONNECT_DATA=(SID=ORCL))" +
                     ");" +
-                    "User Id=SLS;Password=YOUR_DB_PASSWORD;" +
+                    "User Id=" + CommonInfo.DbUser + ";Password=" + CommonInfo.DbPassword + ";" +
                     "Pooling=true;Min Pool Size=0;Connection Lifetime=180;Max Pool Size=50;Incr Pool Size=5;";
         OracleConnection conn;
         OracleCommand cmd;

@@ -41,7 +41,7 @@ namespace LISPrintManager
                 string rptPath = Application.StartupPath + "\\files\\rpt\\" + reportID + ".rpt";
                 string imagePath = Application.StartupPath + "\\files\\images\\{0}";
                 _rptReport.Load(rptPath);
-                _rptReport.SetDatabaseLogon("sls", "<DB_PASSWORD>");
+                _rptReport.SetDatabaseLogon(CommonInfo.DbUser, CommonInfo.DbPassword);
 
                 if (ds.Tables.Count > 1)
                 {

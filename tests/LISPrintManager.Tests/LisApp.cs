@@ -54,7 +54,7 @@ public sealed class LisApp : IDisposable
     {
         string server = "http://127.0.0.1:" + WebPort;
         File.WriteAllText(Path.Combine(folder, "LISPrintManager.ini"), string.Format(
-            "[app]\nisWriteLog={0}\nlabelOffsetX={1}\nlabelOffsetY={2}\nreportServer={3}\napiServer={3}\ndbHost=127.0.0.1\n", isWriteLog, offsetX, offsetY, server));
+            "[app]\nisWriteLog={0}\nlabelOffsetX={1}\nlabelOffsetY={2}\nreportServer={3}\napiServer={3}\ndbHost=127.0.0.1\ndbUser=SLS\ndbPassword=YOUR_DB_PASSWORD\n", isWriteLog, offsetX, offsetY, server));
     }
 
     /// <summary>Runs a command to its end and returns what it wrote.</summary>

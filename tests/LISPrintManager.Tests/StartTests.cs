@@ -99,6 +99,8 @@ public class StartTests
         Assert.Equal(4, CommonInfo.LabelOffsetY);
         Assert.Equal("http://127.0.0.1:" + LisApp.WebPort, CommonInfo.ReportServer);
         Assert.Equal("127.0.0.1", CommonInfo.DbHost);
+        Assert.Equal("SLS", CommonInfo.DbUser);
+        Assert.Equal("YOUR_DB_PASSWORD", CommonInfo.DbPassword);
     }
 
     [Fact]
