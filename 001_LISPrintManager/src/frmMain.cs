@@ -171,7 +171,7 @@ namespace LISPrintManager
         /// <param name="e"></param>
         private void NotifyIcon_DoubleClick(object sender, EventArgs e)
         {
-            if (this.WindowState == FormWindowState.Minimized)
+            if (!this.Visible || this.WindowState == FormWindowState.Minimized)
             {
                 this.Show(); //프로그램을 다시 나타나게 한다.
                 this.WindowState = FormWindowState.Normal;
@@ -243,11 +243,21 @@ namespace LISPrintManager
                                 var source = context.Request.RawUrl;
                                 var method = context.Request.HttpMethod;
                                 var strResult = "req success";
+                                // 브라우저 요청은 LIS 서버 페이지에서 온 것만 처리 (Origin 없는 요청은 로컬 프로그램)
+                                var origin = request.Headers["Origin"];
+                                bool originAllowed = string.IsNullOrEmpty(origin) || IsLisOrigin(origin);
 
-                                response.Headers.Set("Access-Control-Allow-Origin", "*");
+                                if (originAllowed && !string.IsNullOrEmpty(origin)) response.Headers.Set("Access-Control-Allow-Origin", origin);
                                 response.Headers.Set("Access-Control-Allow-Methods", "GET,POST");
                                 response.Headers.Set("Access-Control-Allow-Headers", "*");
                                 response.Headers.Set("Access-Control-Allow-Credentials", "true");
+
+                                if (!originAllowed)
+                                {
+                                    response.StatusCode = (int)HttpStatusCode.Forbidden;
+                                    response.Close();
+                                    continue;
+                                }
 
                                 if (method == "OPTIONS")
                                 {
@@ -262,7 +272,7 @@ namespace LISPrintManager
                                 {
                                     strResult = printList();
                                 }
-                                else if (source.IndexOf("amhlog") >= 0)
+                                else if (source.ToLower().IndexOf("amhlog") >= 0)
                                 {
                                     strResult = amgLogFileCreate(json);
                                     Logger.WriteLog("INFO", $"AMH LOG 파일을 생성", "", false);
@@ -312,7 +322,7 @@ namespace LISPrintManager
                                 response.Close(); // block까지 pass
 
                                 context = null;
-                                if (source.IndexOf("printlist") < 0 && source.IndexOf("barcode") < 0 && source.IndexOf("amhlog") < 0)
+                                if (source.ToLower().IndexOf("printlist") < 0 && source.ToLower().IndexOf("barcode") < 0 && source.ToLower().IndexOf("amhlog") < 0)
                                 {
                                     this.Invoke((MethodInvoker)(() =>
                                     {
@@ -494,7 +504,9 @@ namespace LISPrintManager
         {
             var status = "listening";
             var statusText = "연결중";
-            if (labMsg.Text.ToLower().IndexOf("error") > -1 || labMsg.Text.ToLower().IndexOf("stop") > -1)
+            // 리스너 스레드에서 호출되므로 상태 문구는 UI 스레드에서 읽는다
+            string msg = (string)this.Invoke((Func<string>)(() => labMsg.Text));
+            if (msg.ToLower().IndexOf("error") > -1 || msg.ToLower().IndexOf("stop") > -1)
             {
                 status = "error";
                 statusText = "에러";
@@ -579,6 +591,15 @@ namespace LISPrintManager
                 " \"statusName\":\"성공\"" +
                 "}";
             return strResult;
+        }
+
+        /// <summary>
+        /// LIS 서버(API, 리포트 서버)의 Origin인지 확인
+        /// </summary>
+        private static bool IsLisOrigin(string origin)
+        {
+            return new[] { CommonInfo.ApiServer, CommonInfo.ReportServer }.Any(server =>
+                Uri.TryCreate(server, UriKind.Absolute, out Uri uri) && string.Equals(uri.GetLeftPart(UriPartial.Authority), origin, StringComparison.OrdinalIgnoreCase));
         }
 
         private static bool IsInsideFolder(string baseFolder, string path)
