@@ -149,7 +149,7 @@ namespace LISPrintManager
                                     {
                                         if (((CrystalDecisions.Shared.ParameterField)p).Name == parNm)
                                         {
-                                            _rptReport.SetParameterValue(parNm, string.Format("{0}\\blank.jpg", filepath));
+                                            _rptReport.SetParameterValue(parNm, string.Format(imagePath, "blank.jpg"));
                                             break;
                                         }
                                     }
@@ -277,7 +277,7 @@ namespace LISPrintManager
                     string pName = opt.printerName;
                     string paperSize = opt.paperSize;
 
-                    if (fileName.Trim() != "" && pName.ToLower().IndexOf("pdf") >= 0)
+                    if (!string.IsNullOrWhiteSpace(fileName) && pName.ToLower().IndexOf("pdf") >= 0)
                     {
                         //---pdf 파일 관련 호출 로직---//
                         string downloadPath = @"c:\File_Down\";
@@ -369,21 +369,23 @@ namespace LISPrintManager
         /// <param name="outputPdfPath"></param>
         public void AddWatermark(string originalPdfPath, string watermarkPdfPath, string outputPdfPath)
         {
-            PdfReader reader = new PdfReader(originalPdfPath);
-            PdfReader watermarkReader = new PdfReader(watermarkPdfPath);
-            FileStream fs = new FileStream(outputPdfPath, FileMode.Create);
-            PdfStamper stamper = new PdfStamper(reader, fs);
-
-            for (int i = 0; i < reader.NumberOfPages; i++)
+            using (PdfReader reader = new PdfReader(originalPdfPath))
+            using (PdfReader watermarkReader = new PdfReader(watermarkPdfPath))
+            using (FileStream fs = new FileStream(outputPdfPath, FileMode.Create))
             {
-                PdfContentByte pdfContentByte = stamper.GetUnderContent(i + 1);
-                PdfImportedPage watermarkPage = stamper.GetImportedPage(watermarkReader, 1);
+                PdfStamper stamper = new PdfStamper(reader, fs);
 
-                // 워터마크 페이지 추가
-                pdfContentByte.AddTemplate(watermarkPage, 1f, 0, 0, 1, 0, 0);
+                for (int i = 0; i < reader.NumberOfPages; i++)
+                {
+                    PdfContentByte pdfContentByte = stamper.GetUnderContent(i + 1);
+                    PdfImportedPage watermarkPage = stamper.GetImportedPage(watermarkReader, 1);
+
+                    // 워터마크 페이지 추가
+                    pdfContentByte.AddTemplate(watermarkPage, 1f, 0, 0, 1, 0, 0);
+                }
+
+                stamper.Close();
             }
-
-            stamper.Close();
         }
 
         /// <summary>
@@ -393,52 +395,57 @@ namespace LISPrintManager
         /// <param name="outputJpgPath"></param>
         public void ConvertPdfToJpg(string pdfPath, string outputJpgPath)
         {
+            // 이미지 파일 목록
+            string[] imagePaths;
+
             // PDF 문서 열기
-            Aspose.Pdf.Document pdfDocument = new Aspose.Pdf.Document(pdfPath);
-
-            // 페이지별로 JPG 이미지로 변환하여 저장
-            for (int pageCount = 1; pageCount <= pdfDocument.Pages.Count; pageCount++)
+            using (Aspose.Pdf.Document pdfDocument = new Aspose.Pdf.Document(pdfPath))
             {
-                // JPEG 압축 수준 조절 (0~100 사이의 값)
-                int jpegQuality = 100;
-                Aspose.Pdf.Devices.JpegDevice jpegDevice = new Aspose.Pdf.Devices.JpegDevice(new Aspose.Pdf.Devices.Resolution(300, 300),jpegQuality);
+                imagePaths = new string[pdfDocument.Pages.Count];
 
-                string savePath = string.Format(@"c:\File_Down\page_{0}.jpg", pageCount);
+                // 페이지별로 JPG 이미지로 변환하여 저장
+                for (int pageCount = 1; pageCount <= pdfDocument.Pages.Count; pageCount++)
+                {
+                    // JPEG 압축 수준 조절 (0~100 사이의 값)
+                    int jpegQuality = 100;
+                    Aspose.Pdf.Devices.JpegDevice jpegDevice = new Aspose.Pdf.Devices.JpegDevice(new Aspose.Pdf.Devices.Resolution(300, 300),jpegQuality);
 
-                jpegDevice.Process(pdfDocument.Pages[pageCount], savePath);
+                    string savePath = string.Format(@"c:\File_Down\page_{0}.jpg", pageCount);
+
+                    jpegDevice.Process(pdfDocument.Pages[pageCount], savePath);
+                    imagePaths[pageCount - 1] = savePath;
+                }
             }
 
-            // 이미지 파일 목록
-            string[] imagePaths = { @"c:\File_Down\page_1.jpg", @"c:\File_Down\page_2.jpg" };
-
             // 새로운 Bitmap 생성 (세로로 이어붙임)
-            mergeImage(imagePaths);
+            mergeImage(imagePaths, outputJpgPath);
         }
 
         /// <summary>
         /// 이미지 합치기2
         /// </summary>
         /// <param name="imagePaths"></param>
-        public void mergeImage(string[] imagePaths)
+        /// <param name="outputJpgPath"></param>
+        public void mergeImage(string[] imagePaths, string outputJpgPath)
         {
             //A4
             int maxResizeWidth = 500;
             int maxResizeHeight = 700;
 
-            //세로로 합칠경우 높이 x 2로 할당
-            Size newSize = new Size(maxResizeWidth, 2 * maxResizeHeight);
+            //세로로 합칠경우 높이 x 이미지 수로 할당
+            Size newSize = new Size(maxResizeWidth, imagePaths.Length * maxResizeHeight);
 
-            Bitmap bitmap = new Bitmap(newSize.Width, newSize.Height, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
-
-            Graphics g = Graphics.FromImage(bitmap);
-
-            for (int i = 0;i < imagePaths.Length; i++)
+            using (Bitmap bitmap = new Bitmap(newSize.Width, newSize.Height, System.Drawing.Imaging.PixelFormat.Format24bppRgb))
+            using (Graphics g = Graphics.FromImage(bitmap))
             {
-                Bitmap bit = new Bitmap(imagePaths[i]);
-                g.DrawImage(bit, new System.Drawing.Rectangle(0, (maxResizeHeight * i), maxResizeWidth, maxResizeHeight));
-            }
+                for (int i = 0;i < imagePaths.Length; i++)
+                {
+                    using (Bitmap bit = new Bitmap(imagePaths[i]))
+                        g.DrawImage(bit, new System.Drawing.Rectangle(0, (maxResizeHeight * i), maxResizeWidth, maxResizeHeight));
+                }
 
-            bitmap.Save(@"C:\File_Down\page.jpg", System.Drawing.Imaging.ImageFormat.Jpeg);
+                bitmap.Save(outputJpgPath, System.Drawing.Imaging.ImageFormat.Jpeg);
+            }
         }
 
         private void frmReport_FormClosing(object sender, FormClosingEventArgs e)

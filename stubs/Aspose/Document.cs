@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 
 namespace Aspose.Pdf
 {
-    public class Document
+    public class Document : IDisposable
     {
         public Document(string fileName)
         {
@@ -20,6 +20,11 @@ namespace Aspose.Pdf
 
         public string FileName { get; }
         public PageCollection Pages { get; }
+
+        /// <summary>Nothing stays open: each call runs poppler-utils to its end.</summary>
+        public void Dispose()
+        {
+        }
     }
 
     public class PageCollection

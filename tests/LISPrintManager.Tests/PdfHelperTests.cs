@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
 using LISPrintManager;
@@ -44,22 +45,26 @@ public class PdfHelperTests
         Assert.Contains("second page", pages[1]);
     }
 
-    [Fact]
-    public void ConvertPdfToJpg_WritesEachPage_AndMergesTwoPagesIntoOneJpeg()
+    [Theory]
+    [InlineData(1)]
+    [InlineData(3)]
+    public void ConvertPdfToJpg_WritesEachPage_AndMergesThemIntoTheOutputJpeg(int pageCount)
     {
-        string pdf = MakePdf("first page", "second page");
+        string pdf = MakePdf(Enumerable.Repeat("page", pageCount).ToArray());
         foreach (string old in Directory.GetFiles("."))
             if (old.Contains("File_Down\\page")) File.Delete(old);
+        string output = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".jpg");
 
         using (frmReport report = new frmReport())
-            report.ConvertPdfToJpg(pdf, "");
+            report.ConvertPdfToJpg(pdf, output);
 
-        // Native image code reads and writes the code's c:\File_Down paths as they are.
-        using (Bitmap merged = new Bitmap(@"C:\File_Down\page.jpg"))
+        using (Bitmap merged = new Bitmap(output))
         {
             Assert.Equal(500, merged.Width);
-            Assert.Equal(1400, merged.Height);
+            Assert.Equal(700 * pageCount, merged.Height);
         }
-        Assert.True(new Bitmap(@"c:\File_Down\page_2.jpg").Width > 2000);
+        // Native image code reads and writes the code's c:\File_Down paths as they are.
+        using (Bitmap last = new Bitmap(@"c:\File_Down\page_" + pageCount + ".jpg"))
+            Assert.True(last.Width > 2000);
     }
 }

@@ -78,8 +78,10 @@ public class ReportTests : IClassFixture<LisDatabase>
         LisDatabase.Sql("DELETE FROM report_print_log");
         int jobs = PrintedJobs();
 
-        JArray request = new JArray(Option("L010101", new JProperty("count", 2), new JProperty("savePrintGubn", "RESULT"),
-            new JProperty("savePrintParam", "2024-0001"), new JProperty("savePrintEmpId", "E01")));
+        JObject option = Option("L010101", new JProperty("count", 2), new JProperty("savePrintGubn", "RESULT"),
+            new JProperty("savePrintParam", "2024-0001"), new JProperty("savePrintEmpId", "E01"));
+        option.Remove("fileName");
+        JArray request = new JArray(option);
         Assert.Equal(HttpStatusCode.OK, LisApp.Post("print", request.ToString()).StatusCode);
 
         LisApp.Until(() => Convert.ToInt32(LisDatabase.Sql("SELECT count(*) FROM report_print_log")) == 2, "two recorded prints");
@@ -142,7 +144,7 @@ public class ReportTests : IClassFixture<LisDatabase>
         Assert.Contains("Picture picBar left=0 top=0 width=0 height=0 suppressed", page);
         Assert.Contains("Parameter strDoctorSign = " + images + "doc1.jpg", page);
         Assert.Contains("Parameter strFileName1 = " + images + "doc1.jpg", page);
-        Assert.Contains("Parameter strFileName2 = " + images + "none.jpg\\blank.jpg", page);
+        Assert.Contains("Parameter strFileName2 = " + images + "blank.jpg", page);
     }
 
     [Fact]
