@@ -30,8 +30,8 @@ namespace LISPrintManager
 internal partial class clsCommon
 {
     /// <summary>
-    /// Prints one two-column label per printData entry to the printer on COM1; errors are written
-    /// to the console and never thrown to the caller.
+    /// Prints one two-column label per printData entry to the printer on COM1; errors are logged
+    /// and rethrown to the caller.
     /// </summary>
     public void fbarcodePrintZebra(string pData)
     {
@@ -77,7 +77,7 @@ internal partial class clsCommon
 
                 zplStr += $"^FO030,13^A1N,21,21^FD{reqDate}   {brcName}^FS";
                 zplStr += $"^FO410,13^A1N,21,21^FD{reqDate}   {brcName}^FS";
-                zplStr += $"^FO070,36^BY2^B2N,080,N,N,N^FD{barcode} ^FS";
+                zplStr += $"^FO070,36^BY2^B2N,080,N,N,N^FD{barcode}^FS";
                 zplStr += $"^FO455,36^BY2^B2N,080,N,N,N^FD{barcode}^FS";
 
                 // Only the first 12 digits are grouped 4-3-5: "202403150001" becomes
@@ -97,7 +97,8 @@ internal partial class clsCommon
         }
         catch (Exception ex)
         {
-            Console.WriteLine("error: " + ex.Message);
+            Logger.WriteLog("ERROR", string.Format("ZEBRA 라벨 출력 오류 발생(fbarcodePrintZebra): {0}", ex.Message + ex.StackTrace));
+            throw;
         }
         finally
         {

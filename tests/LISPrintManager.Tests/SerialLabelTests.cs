@@ -71,7 +71,7 @@ public class SerialLabelTests : IClassFixture<Com1>
         // printCount1 labels, each on ceil(printCopy / 2) rows.
         Assert.Equal(4, labels.Length);
         Assert.Contains("^FO030,13^A1N,21,21^FD24년03월15일   혈액^FS", labels[0]);
-        Assert.Contains("^FD202403100042 ^FS", labels[1]);
+        Assert.Contains("^FO070,36^BY2^B2N,080,N,N,N^FD202403100042^FS", labels[1]);
         Assert.Contains("^FO105,116^A1N,20,20^FD2024-031-00043^FS", labels[2]);
         Assert.Contains("^FD홍길동    가나다^FS", labels[3]);
         Assert.EndsWith("^XZ", labels[3]);
