@@ -10,8 +10,6 @@ namespace LISPrintManager
 {
     partial class clsCommon
     {
-        #region p1: Comman:
-
         /// <summary>
         /// Starts at -1 until a print route type is assigned.
         /// </summary>
@@ -25,7 +23,5 @@ namespace LISPrintManager
             public string Name;
             public string Port;
         }
-
-        #endregion
     }
 }
