@@ -18,7 +18,7 @@ namespace LISPrintManager
                 IniFile ift = new IniFile(String.Format("{0}\\LISPrintManager.ini", System.Windows.Forms.Application.StartupPath));
                 // Logging is on only for exactly "Y"; a missing key, "y" or any other value leaves
                 // it off.
-                CommonInfo.IsWriteLog = (ift.IniReadValue("app", "isWriteLog", "N") == "Y" ? true : false);
+                CommonInfo.IsWriteLog = ift.IniReadValue("app", "isWriteLog", "N") == "Y";
                 string strOffsetX = ift.IniReadValue("app", "labelOffsetX", "0");
                 string strOffsetY = ift.IniReadValue("app", "labelOffsetY", "0");
                 int nOffsetX = 0;

@@ -17,7 +17,7 @@ namespace LISPrintManager
         public void fbarcodePrintBF(string pData)
         {
             Logger.WriteLog("INFO", string.Format("BF 라벨프린터 호출, fbarcodePrintBF: {0}", pData));
-            dynamic printData = null; printData = JsonConvert.DeserializeObject(pData);
+            dynamic printData = JsonConvert.DeserializeObject(pData);
 
             // The port settings (COM1, 9600 baud, 8 data bits, no parity, one stop bit) must match
             // the printer's configuration, or the output will be garbled.

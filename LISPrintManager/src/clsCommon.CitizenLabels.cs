@@ -13,7 +13,7 @@ namespace LISPrintManager
 		/// </summary>
 		public void fbarcodePrint(string pData, int pDarkness, int pSpeed)
 		{
-			Logger.WriteLog("INFO", string.Format("바코드프린터 호출, fbarcodePrint: {0}", (object)pData), "", false);
+			Logger.WriteLog("INFO", string.Format("바코드프린터 호출, fbarcodePrint: {0}", pData), "", false);
 			dynamic request = JsonConvert.DeserializeObject(pData);
 			int result = 0;
 			LabelPrinter labelPrinter = ConnectLabelPrint(out result);
@@ -21,7 +21,7 @@ namespace LISPrintManager
 			{
 				if (result == 0)
 				{
-					_ = labelPrinter.GetPrintDarkness();
+					labelPrinter.GetPrintDarkness();
 					labelPrinter.SetPrintDarkness(pDarkness);
 					labelPrinter.SetPrintSpeed(pSpeed);
 					labelPrinter.SetMeasurementUnit(0);
@@ -49,7 +49,7 @@ namespace LISPrintManager
 			catch (Exception ex)
 			{
 				MessageBox.Show(ex.Message, "LISPrintManager", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
-				Logger.WriteLog("ERROR", string.Format("바코드 출력 오류 발생(fbarcodePrint): {0}", (object)(ex.Message + ex.StackTrace)), "", false);
+				Logger.WriteLog("ERROR", string.Format("바코드 출력 오류 발생(fbarcodePrint): {0}", ex.Message + ex.StackTrace), "", false);
 			}
 			finally
 			{

@@ -2,7 +2,6 @@ using com.citizen.sdk.LabelPrint;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
-using System.Collections;
 using System.Windows.Forms;
 
 namespace LISPrintManager
@@ -16,11 +15,10 @@ namespace LISPrintManager
 		/// </summary>
 		public void fbarcodePrint2X(string pData, int pDarkness, int pSpeed)
 		{
-			Logger.WriteLog("INFO", string.Format("바코드프린터 호출, fbarcodePrint2X: {0}", (object)pData), "", false);
-			dynamic request = null;
+			Logger.WriteLog("INFO", string.Format("바코드프린터 호출, fbarcodePrint2X: {0}", pData), "", false);
 			// This dynamic copy keeps the original sample list, so the grouping loop can read it
 			// after root's printData array is emptied.
-			request = JsonConvert.DeserializeObject(pData);
+			dynamic request = JsonConvert.DeserializeObject(pData);
 			int result = 0;
 			// The connection is opened before the try block, so a JSON parse failure above never
 			// leaves a printer connected.
@@ -29,7 +27,7 @@ namespace LISPrintManager
 			{
 				if (result == 0)
 				{
-					_ = labelPrinter.GetPrintDarkness();
+					labelPrinter.GetPrintDarkness();
 					labelPrinter.SetPrintDarkness(pDarkness);
 					labelPrinter.SetPrintSpeed(pSpeed);
 					labelPrinter.SetMeasurementUnit(0);
@@ -46,26 +44,26 @@ namespace LISPrintManager
 				// A non-numeric labelType throws here and ends up in the catch block.
 				int columnCount = int.Parse(labelType);
 				int column = 1;
-				((JContainer)rows).RemoveAll();
+				rows.RemoveAll();
 				// The loop reads from request, which is a separate parse, so new rows appended to
 				// root never feed back into it.
 				int index = 0;
 				while (index < request.printData.Count)
 				{
 					JObject row = new JObject();
-					row["bbName" + column] = (JToken)request.printData[index].bbName;
-					row["reqNO" + column] = (JToken)request.printData[index].reqNO;
-					row["rackSampSeq" + column] = (JToken)request.printData[index].rackSampSeq;
-					row["patNM" + column] = (JToken)request.printData[index].patNM;
+					row["bbName" + column] = request.printData[index].bbName;
+					row["reqNO" + column] = request.printData[index].reqNO;
+					row["rackSampSeq" + column] = request.printData[index].rackSampSeq;
+					row["patNM" + column] = request.printData[index].patNM;
 					// For btype "22" on two-column labels, the same sample fills both columns and
 					// only one sample is consumed.
 					if (request.btype == "22" && labelType == "2")
 					{
 						column++;
-						row["bbName" + column] = (JToken)request.printData[index].bbName;
-						row["reqNO" + column] = (JToken)request.printData[index].reqNO;
-						row["rackSampSeq" + column] = (JToken)request.printData[index].rackSampSeq;
-						row["patNM" + column] = (JToken)request.printData[index].patNM;
+						row["bbName" + column] = request.printData[index].bbName;
+						row["reqNO" + column] = request.printData[index].reqNO;
+						row["rackSampSeq" + column] = request.printData[index].rackSampSeq;
+						row["patNM" + column] = request.printData[index].patNM;
 					}
 					else
 					{
@@ -77,21 +75,21 @@ namespace LISPrintManager
 							column++;
 							if (index < request.printData.Count)
 							{
-								row["bbName" + column] = (JToken)request.printData[index].bbName;
-								row["reqNO" + column] = (JToken)request.printData[index].reqNO;
-								row["rackSampSeq" + column] = (JToken)request.printData[index].rackSampSeq;
-								row["patNM" + column] = (JToken)request.printData[index].patNM;
+								row["bbName" + column] = request.printData[index].bbName;
+								row["reqNO" + column] = request.printData[index].reqNO;
+								row["rackSampSeq" + column] = request.printData[index].rackSampSeq;
+								row["patNM" + column] = request.printData[index].patNM;
 							}
 						}
 					}
 					// Column numbering restarts at 1 for every row.
 					column = 1;
-					rows.Add((JToken)row);
+					rows.Add(row);
 					index++;
 				}
 				// From here on, printData holds the grouped rows, not the original samples.
 				request = root;
-				foreach (dynamic item in (IEnumerable)request.printData)
+				foreach (dynamic item in request.printData)
 				{
 					LabelDesign design = new LabelDesign();
 					string bbName1 = (string)item.bbName1;
@@ -147,7 +145,7 @@ namespace LISPrintManager
 			catch (Exception ex)
 			{
 				MessageBox.Show(ex.Message, "LISPrintManager", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
-				Logger.WriteLog("ERROR", string.Format("바코드 출력 오류 발생(fbarcodePrint): {0}", (object)(ex.Message + ex.StackTrace)), "", false);
+				Logger.WriteLog("ERROR", string.Format("바코드 출력 오류 발생(fbarcodePrint): {0}", ex.Message + ex.StackTrace), "", false);
 			}
 			finally
 			{

@@ -42,13 +42,11 @@ namespace LISPrintManager
                 string pPrintCount2 = printInfo.printData[0].printCount2;
                 string pPrintCopy = printInfo.printData[0].printCopy;
 
-                string tempBarcode = pBarcode;
-
                 // The barcode must have at least 12 characters, or Substring throws. Characters
                 // 7–11 must parse as an integer.
-                string strCode = tempBarcode.Substring(0, 4);
-                string strJubsuNo = tempBarcode.Substring(4, 3);
-                string strIdx = tempBarcode.Substring(7, 5);
+                string strCode = pBarcode.Substring(0, 4);
+                string strJubsuNo = pBarcode.Substring(4, 3);
+                string strIdx = pBarcode.Substring(7, 5);
 
                 // A non-empty customer name is cut by GetCutString and given a leading space. An
                 // empty one stays empty.

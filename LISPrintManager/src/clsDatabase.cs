@@ -70,7 +70,7 @@ namespace LISPrintManager
 
                 if (ds.Tables.Count == 0)
                 {
-                    Logger.WriteLog("ERROR", String.Format("DB 실행 오류: 리턴값 없음 - {0}", string.Join(" -- ", new[] { query })));
+                    Logger.WriteLog("ERROR", String.Format("DB 실행 오류: 리턴값 없음 - {0}", query));
                 }
 
                 return ds;

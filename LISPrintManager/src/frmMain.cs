@@ -526,8 +526,7 @@ namespace LISPrintManager
         private string amgLogFileCreate(string pData)
         {
             var result = false;
-            dynamic data = null;
-            data = JsonConvert.DeserializeObject(pData);
+            dynamic data = JsonConvert.DeserializeObject(pData);
 
             var destinationPath = @"C:\AMH\patient_info"; // 목적지 폴더 경로
                                                           // 폴더가 이미 존재하는지 확인
@@ -558,8 +557,7 @@ namespace LISPrintManager
                     string fileName = "";
                     string content = "";
                     int cnt = 0;
-                    int x = 0;
-                    for (int i = x; i < data.Count; i++)
+                    for (int i = 0; i < data.Count; i++)
                     {
                         fileName = data[i].fileName;
                         content = data[i].data;
@@ -616,8 +614,7 @@ namespace LISPrintManager
         {
             int darkness = Convert.ToInt32(nudDarkness.Value.ToString());
             int speed = Convert.ToInt32(nudSpeed.Value.ToString());
-            dynamic data = null;
-            data = JsonConvert.DeserializeObject(pData);
+            dynamic data = JsonConvert.DeserializeObject(pData);
             try
             {
                 if (data.btype == "21" || data.btype == "22")

@@ -305,7 +305,7 @@ namespace LISPrintManager
                             
                             //--실제 프린트된 결과text 가져오기
                             string savePrintResult = opt.savePrintGubn ?? "";
-                            if(savePrintResult.ToString() != "")
+                            if(savePrintResult != "")
                             {
                                 //--실제 프린트된 param 및 Key 가져오기
                                 string param = opt.savePrintParam;
@@ -315,7 +315,7 @@ namespace LISPrintManager
                                 clsDatabase db = new clsDatabase();
                                 string[] sqlParams = new string[] { "SP_REPORT_PRINT_EXEC", null, null, null };
                                 //Gubun
-                                sqlParams[1] = savePrintResult.ToString();
+                                sqlParams[1] = savePrintResult;
                                 //Param
                                 sqlParams[2] = param;
                                 //EmpId
