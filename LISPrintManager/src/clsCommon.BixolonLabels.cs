@@ -26,15 +26,15 @@ namespace LISPrintManager
 
             if (dData.btype == "51")
             {
-                string LabelPrtKey = (string)dData.printData[0].printDiv;
+                string printDiv = (string)dData.printData[0].printDiv;
 
                 // Serial expansion: each source entry becomes printCount1 consecutive barcodes,
                 // each repeated printCopy times. Example: barcode "ABCD12300042", printCount1 = 3,
                 // printCopy = 2 gives ...00042, ...00042, ...00043, ...00043, ...00044, ...00044.
-                if (LabelPrtKey == "01")
+                if (printDiv == "01")
                 {
                     // printCopy is read from the first entry only and applies to every entry.
-                    int printCount = int.Parse((string)dData.printData[0].printCopy);
+                    int printCopy = int.Parse((string)dData.printData[0].printCopy);
 
                     Newtonsoft.Json.Linq.JObject obj = Newtonsoft.Json.Linq.JObject.Parse(pData);
                     Newtonsoft.Json.Linq.JArray jarr = (Newtonsoft.Json.Linq.JArray)obj["printData"];
@@ -51,13 +51,13 @@ namespace LISPrintManager
                         string labEncKey1 = BarCode.Substring(0, 4);                 // barcode에서 앞 4자리
                         string labEncKey2 = BarCode.Substring(4, 3);                 // barcode에서 다음 3자리(5~7)
                         // Characters 8 to 12 must be digits, or int.Parse throws.
-                        int patRegNo = int.Parse(BarCode.Substring(7, 5));            // barcode에서 다음 5자리 (8~12)
+                        int serialNo = int.Parse(BarCode.Substring(7, 5));            // barcode에서 다음 5자리 (8~12)
 
                         for (int i = 0; i < printCount1; i++)
                         {
                             // PadLeft restores the leading zeros that int.Parse drops, so 42
                             // prints as "00042". Past 99999 the number grows to six digits.
-                            string LabelCode = labEncKey1 + labEncKey2 + patRegNo.ToString().PadLeft(5, '0');
+                            string LabelCode = labEncKey1 + labEncKey2 + serialNo.ToString().PadLeft(5, '0');
 
                             Newtonsoft.Json.Linq.JObject newPrint = new Newtonsoft.Json.Linq.JObject();
                             newPrint["barcode"] = LabelCode;
@@ -74,18 +74,18 @@ namespace LISPrintManager
                             newPrint["sampleName2"] = "";
                             newPrint["deptGubn"] = "";
 
-                            for (int j = 0; j < printCount; j++)
+                            for (int j = 0; j < printCopy; j++)
                             {
                                 jarr.Add(newPrint);
                             }
 
-                            patRegNo = patRegNo + 1;
+                            serialNo = serialNo + 1;
                         }
 
                         dData = obj;
                     }
                 }
-                else if (LabelPrtKey == "02")
+                else if (printDiv == "02")
                 {
                     Newtonsoft.Json.Linq.JObject obj = Newtonsoft.Json.Linq.JObject.Parse(pData);
                     Newtonsoft.Json.Linq.JArray jarr = (Newtonsoft.Json.Linq.JArray)obj["printData"];
@@ -94,14 +94,14 @@ namespace LISPrintManager
                     // array.
                     Newtonsoft.Json.Linq.JArray srcJarr = (Newtonsoft.Json.Linq.JArray)jarr.DeepClone();
                     // printCopy is taken from the first entry and applies to every entry.
-                    int printCount = int.Parse((string)dData.printData[0].printCopy);
+                    int printCopy = int.Parse((string)dData.printData[0].printCopy);
 
                     // Each source entry is written printCopy times in a row. Entries [a, b] with
                     // printCopy 2 give [a, a, b, b].
                     jarr.RemoveAll();
                     foreach (Newtonsoft.Json.Linq.JObject pushData in srcJarr)
                     {
-                        for (int i = 0; i < printCount; i++)
+                        for (int i = 0; i < printCopy; i++)
                         {
                             // DeepClone gives each copy in the array its own token.
                             jarr.Add(pushData.DeepClone());
@@ -110,18 +110,18 @@ namespace LISPrintManager
 
                     dData = obj;
                 }
-                else if (LabelPrtKey == "03")
+                else if (printDiv == "03")
                 {
                     Newtonsoft.Json.Linq.JObject obj = Newtonsoft.Json.Linq.JObject.Parse(pData);
                     Newtonsoft.Json.Linq.JArray jarr = (Newtonsoft.Json.Linq.JArray)obj["printData"];
 
                     Newtonsoft.Json.Linq.JArray srcJarr = (Newtonsoft.Json.Linq.JArray)jarr.DeepClone();
-                    int printCount = int.Parse((string)dData.printData[0].printCopy);
+                    int printCopy = int.Parse((string)dData.printData[0].printCopy);
 
                     jarr.RemoveAll();
                     foreach (Newtonsoft.Json.Linq.JObject pushData in srcJarr)
                     {
-                        for (int i = 0; i < printCount; i++)
+                        for (int i = 0; i < printCopy; i++)
                         {
                             jarr.Add(pushData.DeepClone());
                         }
@@ -305,27 +305,27 @@ namespace LISPrintManager
                     }
                     else
                     {
-                        // NO1 must contain '-', or dateSpl1[1] is out of range. An empty NO2 or
+                        // NO1 must contain '-', or noParts1[1] is out of range. An empty NO2 or
                         // NO3 prints blanks in place of its two parts.
-                        string[] dateSpl1 = No1.Split('-');
-                        string[] dateSpl2 = No2 != "" ? No2.Split('-') : new string[] { " ", " " };
-                        string[] dateSpl3 = No3 != "" ? No3.Split('-') : new string[] { " ", " " };
+                        string[] noParts1 = No1.Split('-');
+                        string[] noParts2 = No2 != "" ? No2.Split('-') : new string[] { " ", " " };
+                        string[] noParts3 = No3 != "" ? No3.Split('-') : new string[] { " ", " " };
 
                         BXLLApi.PrintTrueFont(x_pos, y_pos2_1, "굴림체", 21, 0, false, false, false, PatName1, false);
-                        BXLLApi.PrintTrueFont(x_pos, y_pos3, "굴림체", 16, 0, false, true, false, dateSpl1[0], false);
-                        BXLLApi.PrintTrueFont(x_pos3_1, y_pos3, "굴림체", 20, 0, false, false, false, dateSpl1[1], false);
+                        BXLLApi.PrintTrueFont(x_pos, y_pos3, "굴림체", 16, 0, false, true, false, noParts1[0], false);
+                        BXLLApi.PrintTrueFont(x_pos3_1, y_pos3, "굴림체", 20, 0, false, false, false, noParts1[1], false);
                         BXLLApi.PrintTrueFont(x_pos, y_pos4, "굴림체", 20, 0, false, false, false, BlockCnt1, false);
                         BXLLApi.PrintTrueFont(x_pos, y_pos5, "굴림체", 20, 0, false, false, false, LabelMsg, false);
 
                         BXLLApi.PrintTrueFont(x_pos2, y_pos2_1, "굴림체", 21, 0, false, false, false, PatName2, false);
-                        BXLLApi.PrintTrueFont(x_pos2, y_pos3, "굴림체", 16, 0, false, true, false, dateSpl2[0], false);
-                        BXLLApi.PrintTrueFont(x_pos4, y_pos3, "굴림체", 20, 0, false, false, false, dateSpl2[1], false);
+                        BXLLApi.PrintTrueFont(x_pos2, y_pos3, "굴림체", 16, 0, false, true, false, noParts2[0], false);
+                        BXLLApi.PrintTrueFont(x_pos4, y_pos3, "굴림체", 20, 0, false, false, false, noParts2[1], false);
                         BXLLApi.PrintTrueFont(x_pos2, y_pos4, "굴림체", 20, 0, false, false, false, BlockCnt2, false);
                         BXLLApi.PrintTrueFont(x_pos2, y_pos5, "굴림체", 20, 0, false, false, false, LabelMsg, false);
 
                         BXLLApi.PrintTrueFont(x_pos3, y_pos2_1, "굴림체", 21, 0, false, false, false, PatName3, false);
-                        BXLLApi.PrintTrueFont(x_pos3, y_pos3, "굴림체", 16, 0, false, true, false, dateSpl3[0], false);
-                        BXLLApi.PrintTrueFont(x_pos4_1, y_pos3, "굴림체", 20, 0, false, false, false, dateSpl3[1], false);
+                        BXLLApi.PrintTrueFont(x_pos3, y_pos3, "굴림체", 16, 0, false, true, false, noParts3[0], false);
+                        BXLLApi.PrintTrueFont(x_pos4_1, y_pos3, "굴림체", 20, 0, false, false, false, noParts3[1], false);
                         BXLLApi.PrintTrueFont(x_pos3, y_pos4, "굴림체", 20, 0, false, false, false, BlockCnt3, false);
                         BXLLApi.PrintTrueFont(x_pos3, y_pos5, "굴림체", 20, 0, false, false, false, LabelMsg, false);
                     }

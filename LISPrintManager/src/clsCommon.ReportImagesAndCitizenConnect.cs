@@ -45,7 +45,7 @@ namespace LISPrintManager
             var files_path = Application.StartupPath + "\\files\\images\\";
             string name = "";
             string imageUrl = "";
-            string CRLocalFile = CommonInfo.ReportServer + "/lis/report/images/etc/";
+            string imageFolderUrl = CommonInfo.ReportServer + "/lis/report/images/etc/";
 
             if (!Directory.Exists(files_path))
             {
@@ -60,7 +60,7 @@ namespace LISPrintManager
                 foreach (dynamic item in data)
                 {
                     name = item.name;
-                    imageUrl = CRLocalFile + name;
+                    imageUrl = imageFolderUrl + name;
 
                     string filePath = files_path + name;
                     // Names come from the server; a name containing ".." or a rooted path could

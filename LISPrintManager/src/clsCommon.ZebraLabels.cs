@@ -91,8 +91,8 @@ internal partial class clsCommon
 
                 // Encoded as euc-kr so the Hangul text matches the ^CI26 setting in the ZPL header
                 // above.
-                byte[] a = Encoding.GetEncoding("euc-kr").GetBytes(zplStr);
-                port.Write(a, 0, a.Length);
+                byte[] zplBytes = Encoding.GetEncoding("euc-kr").GetBytes(zplStr);
+                port.Write(zplBytes, 0, zplBytes.Length);
             }
         }
         catch (Exception ex)

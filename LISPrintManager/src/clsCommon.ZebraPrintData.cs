@@ -28,7 +28,7 @@ namespace LISPrintManager
 
             if (printInfo.btype == "61")
             {
-                string pCnt = printInfo.printData[0].printDiv;
+                string pPrintDiv = printInfo.printData[0].printDiv;
                 string pDeptGubn = printInfo.printData[0].deptGubn; 
                 string pPaperKind = printInfo.printData[0].paperKind;
                 string pBarcode = printInfo.printData[0].barcode;
@@ -54,27 +54,27 @@ namespace LISPrintManager
                     pCustName = " " + GetCutString(pCustName.Trim(), 10);
 
                 int startIdx = int.Parse(strIdx);
-                int strPrintCount = int.Parse(pPrintCount1);
-                int strPrintCount2 = int.Parse(pPrintCount2);
-                int strPrintCopy = int.Parse(pPrintCopy);
+                int printCount1 = int.Parse(pPrintCount1);
+                int printCount2 = int.Parse(pPrintCount2);
+                int printCopy = int.Parse(pPrintCopy);
                 int posIdx = 0;
                 int posStartIdx = 0;
 
                 // "01" prints printCount1 labels and "02" prints one. "03" prints printCount2 −
                 // printCount1 + 1 labels, e.g. 3..5 gives 3. Any other printDiv leaves posIdx at
                 // 0, so the incoming rows are kept.
-                if (pCnt == "01")
+                if (pPrintDiv == "01")
                 {
-                    posIdx = strPrintCount;
+                    posIdx = printCount1;
                 }
-                else if (pCnt == "02")
+                else if (pPrintDiv == "02")
                 {
                     posIdx = 1;
                 }
-                else if (pCnt == "03")
+                else if (pPrintDiv == "03")
                 {
-                    posStartIdx = strPrintCount;
-                    posIdx = strPrintCount2 + 1;
+                    posStartIdx = printCount1;
+                    posIdx = printCount2 + 1;
                 }
 
                 if (posIdx > 0)
@@ -97,14 +97,14 @@ namespace LISPrintManager
                         info2["patName"] = pPatName;
                         info2["custName"] = pCustName;
                         info2["paperKind"] = pPaperKind;
-                        info2["printDiv"] = pCnt;
+                        info2["printDiv"] = pPrintDiv;
                         info2["sampleName1"] = pSampleName1;
                         info2["sampleName2"] = pSampleName2;
                         info2["deptGubn"] = pDeptGubn;                        
 
                         // Rows per label are ceil(printCopy/2): 1→1, 2→1, 3→2, 4→2. The +0.1 keeps
                         // every value off the .5 midpoint, so banker's rounding never applies.
-                        for (int i2 = 0; i2 < (int)Math.Round(Convert.ToDecimal((double)strPrintCopy / 2 + 0.1)); i2++)
+                        for (int i2 = 0; i2 < (int)Math.Round(Convert.ToDecimal((double)printCopy / 2 + 0.1)); i2++)
                         {
                             dataArray.Add(info2);
                         }

@@ -146,7 +146,7 @@ namespace LISPrintManager
             this.Invoke((MethodInvoker)(() =>
             {
                 if (this.IsDisposed) return;
-                pmsSatus("init");
+                pmsStatus("init");
                 MessageBox.Show(this, message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }));
         }
@@ -160,7 +160,7 @@ namespace LISPrintManager
             this.Invoke((MethodInvoker)(() =>
             {
                 if (this.IsDisposed) return;
-                pmsSatus("init");
+                pmsStatus("init");
                 MessageBox.Show(this, message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }));
         }
@@ -225,7 +225,7 @@ namespace LISPrintManager
                         this.Invoke((MethodInvoker)(() =>
                         {
                             if (this.IsDisposed) return;
-                            pmsSatus("listening");
+                            pmsStatus("listening");
                         }));
 
                         while (httpListener != null)
@@ -274,7 +274,7 @@ namespace LISPrintManager
                                 }
                                 else if (source.ToLower().IndexOf("amhlog") >= 0)
                                 {
-                                    strResult = amgLogFileCreate(json);
+                                    strResult = amhLogFileCreate(json);
                                     Logger.WriteLog("INFO", $"AMH LOG 파일을 생성", "", false);
                                 }
 
@@ -328,7 +328,7 @@ namespace LISPrintManager
                                     {
                                         if (this.IsDisposed) return;
                                         mainShow();
-                                        pmsSatus("print");
+                                        pmsStatus("print");
                                     }));
                                     
                                     dynamic printOption = JsonConvert.DeserializeObject(json);
@@ -393,7 +393,7 @@ namespace LISPrintManager
                                             this.Invoke((MethodInvoker)(() =>
                                             {
                                                 if (this.IsDisposed) return;
-                                                pmsSatus("download");
+                                                pmsStatus("download");
                                             }));
                                             //다운로드 바 초기화
                                             try
@@ -415,7 +415,7 @@ namespace LISPrintManager
                                             {
                                                 if (this.IsDisposed) return;
                                                 downloadPer = 0;
-                                                pmsSatus("complete");
+                                                pmsStatus("complete");
                                                 Logger.WriteLog("INFO", $"리포트 파일 다운로드 완료: reportID='{reportID}', URL={requestUrl}", "", false);
                                             }));
                                         }
@@ -425,14 +425,14 @@ namespace LISPrintManager
                                             this.Invoke((MethodInvoker)(() =>
                                             {
                                                 if (this.IsDisposed) return;
-                                                pmsSatus("print");
+                                                pmsStatus("print");
                                                 try
                                                 {
                                                     printToLocal(printOptionOne);
                                                 }
                                                 finally
                                                 {
-                                                    pmsSatus("listening");
+                                                    pmsStatus("listening");
                                                     //폼 숨김
                                                     mainHide();
                                                 }
@@ -482,7 +482,7 @@ namespace LISPrintManager
                         this.Invoke((MethodInvoker)(() =>
                         {
                             if (this.IsDisposed) return;
-                            pmsSatus("stop");
+                            pmsStatus("stop");
                         }));
                     }
                 }
@@ -491,7 +491,7 @@ namespace LISPrintManager
                     this.Invoke((MethodInvoker)(() =>
                     {
                         if (this.IsDisposed) return;
-                        pmsSatus("error");
+                        pmsStatus("error");
                     }));
                 }
             });
@@ -523,7 +523,7 @@ namespace LISPrintManager
         /// AMH Log
         /// </summary>
         /// <param name="pData"></param>
-        private string amgLogFileCreate(string pData)
+        private string amhLogFileCreate(string pData)
         {
             var result = false;
             dynamic data = JsonConvert.DeserializeObject(pData);
@@ -657,7 +657,7 @@ namespace LISPrintManager
         /// 폼 상태 갱신
         /// </summary>
         /// <param name="state"></param>
-        public void pmsSatus(string state)
+        public void pmsStatus(string state)
         {
             if (state == "error")
             {

@@ -404,16 +404,16 @@ namespace LISPrintManager
                 imagePaths = new string[pdfDocument.Pages.Count];
 
                 // 페이지별로 JPG 이미지로 변환하여 저장
-                for (int pageCount = 1; pageCount <= pdfDocument.Pages.Count; pageCount++)
+                for (int pageNumber = 1; pageNumber <= pdfDocument.Pages.Count; pageNumber++)
                 {
                     // JPEG 압축 수준 조절 (0~100 사이의 값)
                     int jpegQuality = 100;
                     Aspose.Pdf.Devices.JpegDevice jpegDevice = new Aspose.Pdf.Devices.JpegDevice(new Aspose.Pdf.Devices.Resolution(300, 300),jpegQuality);
 
-                    string savePath = string.Format(@"c:\File_Down\page_{0}.jpg", pageCount);
+                    string savePath = string.Format(@"c:\File_Down\page_{0}.jpg", pageNumber);
 
-                    jpegDevice.Process(pdfDocument.Pages[pageCount], savePath);
-                    imagePaths[pageCount - 1] = savePath;
+                    jpegDevice.Process(pdfDocument.Pages[pageNumber], savePath);
+                    imagePaths[pageNumber - 1] = savePath;
                 }
             }
 
