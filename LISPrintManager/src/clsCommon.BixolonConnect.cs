@@ -229,7 +229,7 @@ namespace LISPrintManager
                 wide = 70 * nDot; //70mm
                 height = 20 * nDot;//20mm
                 // Only the 70×20 mm label is rotated. The others keep direction 0.
-                direction = 2; //"180도";
+                direction = (int)SLCS_ROTATION.ROTATE_180;
                 BXLLApi.SetPaper(0, 0, wide, height, direction, 0, 2 * nDot);
             }
         }
